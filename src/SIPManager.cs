@@ -9,8 +9,8 @@ using System.Runtime.InteropServices;
 using PELDEBEX.Library.CommonLibrary;
 using PELDEBEX.Library.SIP.Enum;
 using PELDEBEX.Client.Config;
-using PELDEBEX.Client.Registry;
 using PELDEBEX.Library.SIP.CallEventArgs;
+using PELDEBEX.Library.SIP.Dll_Interface;
 using log4net;
 using System.Reflection;
 
