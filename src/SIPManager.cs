@@ -899,10 +899,10 @@ namespace PELDEBEX.Library.SIP
             m_lastRegisterInfo.stun_uri = regInfo.stun_uri;
             m_lastRegisterInfo.regTimeout = regInfo.regTimeout;
 
+            // Only the registrar's answer sets the flag (processSIPCallBack): it can come back
+            // before SIP_Register returns.
             if (ret != 0)
                 m_ifRegSuccessful = false;
-            else
-                m_ifRegSuccessful = true;
 
             return ret;
         }
@@ -929,10 +929,10 @@ namespace PELDEBEX.Library.SIP
             m_logger.Debug("first register: " + regInfo.id.StrValue + "," + regInfo.realm.StrValue + "," + regInfo.reg_uri.StrValue + "," + regInfo.username.StrValue + "," + regInfo.stun_uri.StrValue);
             int ret = SIP_Register(regInfo);
 
+            // Only the registrar's answer sets the flag (processSIPCallBack): it can come back
+            // before SIP_Register returns.
             if (ret != 0)
                 m_ifRegSuccessful = false;
-            else
-                m_ifRegSuccessful = true;
 
             return ret;
         }
