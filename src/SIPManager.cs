@@ -2093,8 +2093,8 @@ namespace PELDEBEX.Library.SIP
             currentMicGainLevel += GAIN_ADJUST_STEP;
 
             // If the level is too large, set the maximum value
-            if (currentMicGainLevel > MAXIMUM_RX_GAIN_LEVEL)
-                currentMicGainLevel = MAXIMUM_RX_GAIN_LEVEL;
+            if (currentMicGainLevel > MAXIMUM_TX_GAIN_LEVEL)
+                currentMicGainLevel = MAXIMUM_TX_GAIN_LEVEL;
 
             // Set the mic gain level
             SIP_SetMicGainLevel(currentMicGainLevel);
@@ -2124,8 +2124,8 @@ namespace PELDEBEX.Library.SIP
             currentSpeakerGainLevel += GAIN_ADJUST_STEP;
 
             // If the level is too large, set the maximum value
-            if (currentSpeakerGainLevel > MAXIMUM_TX_GAIN_LEVEL)
-                currentSpeakerGainLevel = MAXIMUM_TX_GAIN_LEVEL;
+            if (currentSpeakerGainLevel > MAXIMUM_RX_GAIN_LEVEL)
+                currentSpeakerGainLevel = MAXIMUM_RX_GAIN_LEVEL;
 
             // Set the speaker gai level
             SIP_SetSpeakerGainLevel(currentSpeakerGainLevel);
