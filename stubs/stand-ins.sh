@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
 # Starts and stops the stand-ins for what lies outside the library, for the tests and for trying
 # the example by hand:
-#   - the sound device: Debian's PulseAudio with a null sink "speaker" and a sine source "mic";
+#   - the sound device: Debian's PulseAudio with a null sink "speaker" and a 440 Hz sine source
+#     "mic"; the far-end phones take a 1000 Hz one, so that no echo canceller mistakes one for the
+#     other;
 #   - the registrar/proxy: Debian's kamailio on 127.0.0.1:5060 (stubs/kamailio.cfg);
 #   - the far-end phones: Debian's linphone-daemon as bob, carol and operator (999), from
 #     stubs/phones/*.rc, each with its command socket /tmp/peldebex-NAME.
@@ -34,6 +36,7 @@ start() {
 	mkdir -p "$work/pulse" && chmod 700 "$work/pulse"
 	pulseaudio -n --daemonize=no --exit-idle-time=-1 --disallow-exit -L module-native-protocol-unix \
 		-L "module-null-sink sink_name=speaker" -L "module-sine-source source_name=mic frequency=440" \
+		-L "module-sine-source source_name=farmic frequency=1000" \
 		>"$work/pulseaudio.log" 2>&1 &
 	echo $! >"$work/pulseaudio.pid"
 	await pactl info || return 1

@@ -270,7 +270,7 @@ static void select_codecs(const char **codecs, int codec_count, int no_vad) {
 /*
  * Starts the engine from pjsua-style arguments: --local-port N (SIP UDP port), --capture-dev=N and
  * --playback-dev=N (index in SIP_getSoundDevice's order), --add-codec=NAME, --no-vad, --ec-tail=MS
- * (echo canceller), --reg-timeout N (expiry when Register gives none). 0 means started.
+ * (echo canceller tail), --reg-timeout N (expiry when Register gives none). 0 means started.
  */
 int SIP_Initialize(int argc, char **argv) {
 	int port = 5060, capture = -1, playback = -1, ec_tail = 0, no_vad = 0, codec_count = 0;
@@ -323,7 +323,9 @@ int SIP_Initialize(int argc, char **argv) {
 	linphone_video_activation_policy_unref(policy);
 	linphone_core_set_ring(g_core, NULL);
 	linphone_core_set_ringback(g_core, NULL);
-	linphone_core_enable_echo_cancellation(g_core, ec_tail > 0);
+	/* The device stand-in's speaker is a null sink: nothing echoes into the microphone, and the
+	 * canceller only distorted the microphone's level. --ec-tail sets its tail for a real device. */
+	linphone_core_enable_echo_cancellation(g_core, FALSE);
 	select_codecs(codecs, codec_count, no_vad);
 
 	int ret = select_devices(capture, playback);
