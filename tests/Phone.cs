@@ -22,29 +22,36 @@ namespace PELDEBEX.Library.SIP.Tests
         }
 
         /// <summary>
-        /// Sends one command and returns the reply; fails the test when the status is not Ok.
+        /// Sends one command and returns the reply.
         /// </summary>
-        public string Send(string command)
+        public string Ask(string command)
         {
             m_socket.Send(Encoding.UTF8.GetBytes(command));
             byte[] buffer = new byte[65536];
-            string reply = Encoding.UTF8.GetString(buffer, 0, m_socket.Receive(buffer));
-            Assert.StartsWith("Status: Ok", reply);
-            return reply;
+            return Encoding.UTF8.GetString(buffer, 0, m_socket.Receive(buffer));
         }
 
         /// <summary>
-        /// Polls the daemon's events until one holds every text given; fails after 20 seconds.
+        /// Sends one command; fails the test when the status is not Ok.
         /// </summary>
-        public void WaitForEvent(params string[] texts)
+        public void Send(string command)
+        {
+            Assert.StartsWith("Status: Ok", Ask(command));
+        }
+
+        /// <summary>
+        /// Repeats a command (pop-event, call-status) until its reply holds every text given;
+        /// fails after 20 seconds.
+        /// </summary>
+        public void WaitFor(string command, params string[] texts)
         {
             DateTime deadline = DateTime.Now.AddSeconds(20);
             while (true)
             {
-                string reply = Send("pop-event");
+                string reply = Ask(command);
                 if (Array.TrueForAll(texts, reply.Contains)) return;
                 Assert.True(DateTime.Now < deadline, "The phone did not report " + String.Join(", ", texts));
-                if (reply.Contains("Size: 0")) Thread.Sleep(50);
+                if (!reply.Contains("Event-type")) Thread.Sleep(50);
             }
         }
     }

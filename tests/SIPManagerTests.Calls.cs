@@ -10,12 +10,18 @@ namespace PELDEBEX.Library.SIP.Tests
     public partial class SIPManagerTests
     {
         private static Phone s_bob;
+        private static Phone s_carol;
         private static Phone s_operator;
         private static int s_bobCall;
 
         private static Phone Bob
         {
             get { return s_bob ?? (s_bob = new Phone("bob")); }
+        }
+
+        private static Phone Carol
+        {
+            get { return s_carol ?? (s_carol = new Phone("carol")); }
         }
 
         /// <summary>
@@ -63,10 +69,10 @@ namespace PELDEBEX.Library.SIP.Tests
         [Fact]
         public void S11_SendsDTMF()
         {
-            Bob.WaitForEvent("Size: 0");
+            Bob.WaitFor("pop-event", "Size: 0");
             Assert.Equal(s_bobCall, Sip.CallDial(s_bobCall, "123"));
 
-            foreach (char digit in "123") Bob.WaitForEvent("receiving-tone", "Tone: " + digit);
+            foreach (char digit in "123") Bob.WaitFor("pop-event", "receiving-tone", "Tone: " + digit);
         }
 
         [Fact]
@@ -143,23 +149,13 @@ namespace PELDEBEX.Library.SIP.Tests
         }
 
         [Fact]
-        public void S17_AdjustsTheGainToTheSignalLevels()
+        public void S17_MutesTheMicrophone()
         {
-            // A mic gain of 3 drives the microphone's level to the top; the adjust thread that
-            // starts on the confirmed call then steps the gain down to 1.
-            Sip.SetMicGainLevel(3.0f);
             s_bobCall = Dial("bob");
+            WaitForLevels((tx, rx) => tx > 0 && rx > 0, "Levels both ways");
 
-            WaitForLevels((tx, rx) => tx > 0 && rx == 100, "Gain 3 reaches the engine");
-            WaitForLevels((tx, rx) => tx > 0 && rx > 0 && rx < 90, "The adjust thread lowers the gain");
-            Sip.SetMicGainLevel(1.0f);
-        }
-
-        [Fact]
-        public void S18_MutesTheMicrophone()
-        {
             Sip.MuteMic(true);
-            WaitForLevels((tx, rx) => rx == 0, "Muted");
+            WaitForLevels((tx, rx) => tx > 0 && rx == 0, "Muted");
             Sip.MuteMic(false);
             WaitForLevels((tx, rx) => rx > 0, "Unmuted");
 

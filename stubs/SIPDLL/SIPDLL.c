@@ -503,14 +503,15 @@ int SIP_CallCompleteTransfer(int parentCallId, int consultCallId) {
 	return ret;
 }
 
-/* Joins the calls into the engine's local conference; calls already in it stay. */
+/* Joins the calls into the engine's local conference; calls already in it stay. liblinphone may
+ * answer 1 for an added call. */
 int SIP_CallMakeConference(int *callIds, int count) {
 	int ret = 0;
 	pthread_mutex_lock(&g_lock);
 	for (int i = 0; i < count && ret == 0; i++) {
 		LinphoneCall *call = call_of(callIds[i]);
 		if (!call) ret = -1;
-		else if (!linphone_call_get_conference(call)) ret = linphone_core_add_to_conference(g_core, call);
+		else if (!linphone_call_get_conference(call) && linphone_core_add_to_conference(g_core, call) < 0) ret = -1;
 	}
 	pthread_mutex_unlock(&g_lock);
 	return ret;
