@@ -136,6 +136,11 @@ namespace PELDEBEX.Library.SIP.Tests
             Events.Clear();
             Sip.Unregister();
             Assert.Equal(200, Events.WaitFor("Register").Code);
+
+            // The registrar no longer knows alice: a call to her fails.
+            Bob.WaitFor("pop-event", "Size: 0");
+            Bob.Send("call sip:alice@127.0.0.1");
+            Bob.WaitFor("pop-event", "LinphoneCallError");
         }
 
         [Fact]
