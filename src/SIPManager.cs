@@ -899,8 +899,8 @@ namespace PELDEBEX.Library.SIP
             m_lastRegisterInfo.stun_uri = regInfo.stun_uri;
             m_lastRegisterInfo.regTimeout = regInfo.regTimeout;
 
-            // Only the registrar's answer sets the flag (processSIPCallBack): it can come back
-            // before SIP_Register returns.
+            // Only the registrar's answer (processSIPCallBack) marks the account registered: it
+            // can come back before SIP_Register returns.
             if (ret != 0)
                 m_ifRegSuccessful = false;
 
@@ -929,8 +929,8 @@ namespace PELDEBEX.Library.SIP
             m_logger.Debug("first register: " + regInfo.id.StrValue + "," + regInfo.realm.StrValue + "," + regInfo.reg_uri.StrValue + "," + regInfo.username.StrValue + "," + regInfo.stun_uri.StrValue);
             int ret = SIP_Register(regInfo);
 
-            // Only the registrar's answer sets the flag (processSIPCallBack): it can come back
-            // before SIP_Register returns.
+            // Only the registrar's answer (processSIPCallBack) marks the account registered: it
+            // can come back before SIP_Register returns.
             if (ret != 0)
                 m_ifRegSuccessful = false;
 

@@ -6,7 +6,8 @@
 #     other;
 #   - the registrar/proxy: Debian's kamailio on 127.0.0.1:5060 (stubs/kamailio.cfg);
 #   - the far-end phones: Debian's linphone-daemon as bob, carol and operator (999), from
-#     stubs/phones/*.rc, each with its command socket /tmp/peldebex-NAME.
+#     stubs/phones/*.rc, each with its command socket /tmp/peldebex-NAME; bob and carol answer
+#     by themselves, operator lets a call ring.
 # Every process that uses the devices needs XDG_RUNTIME_DIR=$work/pulse (this script sets it).
 #   stand-ins.sh start | stop | test [dotnet test arguments...]
 # "test" builds everything, starts the stand-ins, runs the tests, stops the stand-ins and exits
@@ -48,7 +49,9 @@ start() {
 	for name in $phones; do
 		rm -rf "${work:?}/$name" && mkdir -p "$work/$name"
 		cp "$here/phones/$name.rc" "$work/$name/rc"
-		HOME=$work/$name linphone-daemon --pipe "peldebex-$name" --auto-answer --config "$work/$name/rc" \
+		answer=--auto-answer
+		[ "$name" = operator ] && answer=
+		HOME=$work/$name linphone-daemon --pipe "peldebex-$name" $answer --config "$work/$name/rc" \
 			--log "$work/$name/log" >"$work/$name/out" 2>&1 &
 		echo $! >"$work/$name.pid"
 	done

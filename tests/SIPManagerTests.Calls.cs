@@ -52,7 +52,18 @@ namespace PELDEBEX.Library.SIP.Tests
         }
 
         [Fact]
-        public void S10_DialsANumber()
+        public void S08_RingsBackWhileTheFarEndRings()
+        {
+            Events.Clear();
+            int callId = Sip.CallDial("999");
+
+            Events.WaitFor("RingBack", callId);
+            Sip.CallHangup(callId);
+            Events.WaitFor("Disconnected", callId);
+        }
+
+        [Fact]
+        public void S09_DialsANumber()
         {
             Events.Clear();
             s_bobCall = Sip.CallDial("+(b,ob)");
