@@ -652,6 +652,7 @@ namespace PELDEBEX.Library.SIP
         int lastTxSignalLevel;
         int lastRxSignalLevel;
         bool is_sipVoiceVolumeAdjustNeeded = false;
+        private Thread m_sipVoiceVolumeAdjustThread;
         float initialMicGainLevel;
         float initialSpeakerGainLevel;
         float currentMicGainLevel;
@@ -1651,8 +1652,8 @@ namespace PELDEBEX.Library.SIP
                     break;
 
                 case PJSIP_INV_STATE.PJSIP_INV_STATE_CONFIRMED:
-                    // Each CONFIRMED state starts a new adjust thread, and DISCONNECTED clears the
-                    // flag that all of those threads check.
+                    // Each CONFIRMED state starts the adjust thread unless it runs, and
+                    // DISCONNECTED clears the flag that it checks.
                     startSipVioceVolumeAdjust();
                     info = getCallInfo(callId);
 
@@ -1665,8 +1666,8 @@ namespace PELDEBEX.Library.SIP
                     if (info == null) return;
                     break;
 
-                // Clearing the flag stops every running adjust thread, including one started for
-                // another call that is still active.
+                // Clearing the flag stops the adjust thread, even while another call is still
+                // active.
                 case PJSIP_INV_STATE.PJSIP_INV_STATE_DISCONNECTED:
                     stopSipVoiceVolumeAdjust();
                     info = getCallInfo(callId);
@@ -2051,14 +2052,17 @@ namespace PELDEBEX.Library.SIP
         }
 
         /// <summary>
-        /// Make a separated thread to adjust SIP volume dynamically.
+        /// Make a separated thread to adjust SIP volume dynamically. Only one runs: while it is
+        /// alive, it goes on adjusting.
         /// </summary>
         private void startSipVioceVolumeAdjust()
         {
             is_sipVoiceVolumeAdjustNeeded = true;
+            if (m_sipVoiceVolumeAdjustThread != null && m_sipVoiceVolumeAdjustThread.IsAlive) return;
 
             Thread th = new Thread(sipVioceVolumeAdjustThread);
             th.IsBackground = true;
+            m_sipVoiceVolumeAdjustThread = th;
             th.Start();
         }
 

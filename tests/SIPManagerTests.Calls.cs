@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 using Xunit;
 
@@ -169,6 +170,19 @@ namespace PELDEBEX.Library.SIP.Tests
             WaitForLevels((tx, rx) => tx > 0 && rx == 0, "Muted");
             Sip.MuteMic(false);
             WaitForLevels((tx, rx) => rx > 0, "Unmuted");
+
+            // Each hold and resume confirms the call again; one adjust thread keeps sampling the
+            // levels, so the command queue still answers at once.
+            for (int i = 0; i < 5; i++)
+            {
+                Assert.Equal(0, Sip.CallHold(s_bobCall));
+                Events.WaitFor("Hold", s_bobCall);
+                Assert.Equal(0, Sip.CallUnhold(s_bobCall));
+                Events.WaitFor("Connected", s_bobCall);
+            }
+            Stopwatch watch = Stopwatch.StartNew();
+            for (int i = 0; i < 3; i++) Sip.GetCallCount();
+            Assert.True(watch.ElapsedMilliseconds < 2000, watch.ElapsedMilliseconds + " ms for 3 commands");
 
             Sip.CallHangup(s_bobCall);
             Events.WaitFor("Disconnected", s_bobCall);
