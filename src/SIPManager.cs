@@ -782,7 +782,7 @@ namespace PELDEBEX.Library.SIP
                 argv = new string[11];
                 argv[0] = "pjsua.exe";
                 argv[1] = "--local-port";
-                argv[2] = "5066";
+                argv[2] = "5068";
                 argv[3] = "--quality=10";
                 argv[4] = "--ec-tail=256";
                 argv[5] = "--jb-max-size=512";
@@ -798,7 +798,7 @@ namespace PELDEBEX.Library.SIP
                 argv = new string[11];
                 argv[0] = "pjsua.exe";
                 argv[1] = "--local-port";
-                argv[2] = "5066";
+                argv[2] = "5068";
                 argv[3] = "--quality=10";
                 argv[4] = "--ec-tail=256";
                 argv[5] = "--jb-max-size=512";
@@ -814,7 +814,7 @@ namespace PELDEBEX.Library.SIP
                 argv = new string[12];
                 argv[0] = "pjsua.exe";
                 argv[1] = "--local-port";
-                argv[2] = "5066";
+                argv[2] = "5068";
                 argv[3] = "--quality=10";
                 argv[4] = "--ec-tail=256";
                 argv[5] = "--jb-max-size=512";

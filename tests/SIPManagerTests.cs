@@ -96,9 +96,9 @@ namespace PELDEBEX.Library.SIP.Tests
 
             Sip.InitSoundDevices();
 
-            // The engine was started again with both devices chosen, on the port for chosen devices.
-            Assert.True(UdpPortInUse(5066));
-            Assert.False(UdpPortInUse(5068));
+            // The engine was started again with both devices chosen, on the same local port.
+            Assert.True(UdpPortInUse(5068));
+            Assert.False(UdpPortInUse(5066));
 
             ArrayList devices = Sip.GetAllSoundDevices();
             int mic = devices.Cast<SoundDevice>().Single(d => d.name == Microphone).id;
