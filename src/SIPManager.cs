@@ -1185,12 +1185,15 @@ namespace PELDEBEX.Library.SIP
         }
 
         /// <summary>
-        /// IfExit stops the command queue first. From then on no native command runs, so the adjust
-        /// thread and any later command time out. If the join throws, the line event thread is left
-        /// running.
+        /// The stack is closed and the adjust thread ends while the command queue still runs; then
+        /// IfExit stops the queue. From then on no native command runs, so any later command times
+        /// out. If the join throws, the line event thread is left running.
         /// </summary>
         public void Close()
         {
+            SIP_Close();
+            stopSipVoiceVolumeAdjust();
+            if (m_sipVoiceVolumeAdjustThread != null) m_sipVoiceVolumeAdjustThread.Join(ThreadExitTimeout);
             IfExit = true;
             try
             {
@@ -1205,7 +1208,6 @@ namespace PELDEBEX.Library.SIP
             
             try
             {
-                stopSipVoiceVolumeAdjust();
                 stopLineEventThread();
             }
             catch (Exception ex)

@@ -149,6 +149,8 @@ namespace PELDEBEX.Library.SIP.Tests
             SIPManager sip = Sip;
             sip.Close();
             Assert.True(sip.IfExit);
+            // The engine is closed too: its port is free.
+            Assert.False(UdpPortInUse(5068));
             Assert.Throws<ApplicationException>(() => sip.GetCallCount());
         }
     }
