@@ -1375,7 +1375,7 @@ namespace PELDEBEX.Library.SIP
         private void forceHangup(int callId)
         {
             // Check if hashTable contain this.
-            m_callTableLock.AcquireReaderLock(LockTimeOut);
+            m_callTableLock.AcquireWriterLock(LockTimeOut);
 
             if (!m_callTable.Contains(callId))
             {
@@ -1891,8 +1891,7 @@ namespace PELDEBEX.Library.SIP
         }
 
         /// <summary>
-        /// The entry is written both directly and through setCallInfo; only setCallInfo takes the
-        /// writer lock.
+        /// The entry is written both directly and through setCallInfo, each under the writer lock.
         /// </summary>
         private void process_incoming(CALL_INFO callInfo)
         {
@@ -1910,7 +1909,9 @@ namespace PELDEBEX.Library.SIP
             info.CalledId = parseSIPNumber(callInfo.LocalInfo.StrValue);
             info.CallerId = parseSIPNumber(callInfo.RemoteInfo.StrValue);
             info.CallerIdName = parseSIPName(callInfo.RemoteInfo.StrValue);                    
+            m_callTableLock.AcquireWriterLock(LockTimeOut);
             m_callTable[callId] = info;
+            m_callTableLock.ReleaseLock();
             m_logger.DebugFormat("in sipManager: add call {0} in process_incoming", callId);
             setCallInfo(callId, info);
 
