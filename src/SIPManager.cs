@@ -264,8 +264,8 @@ namespace PELDEBEX.Library.SIP
             // Wait for the command to finish
             c.WaitForDone();
 
-            // If the native call threw, SetDone still ran but Returns was never set, so the
-            // wrapper's [0] index fails in the caller rather than on the queue thread.
+            // If the native call threw, its exception is handed on to the caller.
+            if (c.Error != null) throw new ApplicationException(String.Format("'{0}' failed!", command), c.Error);
             return c.Returns;
         }
 
@@ -426,6 +426,10 @@ namespace PELDEBEX.Library.SIP
                                 };
                                 break;
                         }
+                    }
+                    catch (Exception e)
+                    {
+                        c.Error = e;
                     }
                     finally
                     {
@@ -590,6 +594,7 @@ namespace PELDEBEX.Library.SIP
             public string Command { get; set; }
             public object[] Parameters { get; set; }
             public object[] Returns { get; set; }
+            public Exception Error { get; set; }
 
             #region IfDone
 
