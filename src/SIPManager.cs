@@ -1190,15 +1190,15 @@ namespace PELDEBEX.Library.SIP
         }
 
         /// <summary>
-        /// The stack is closed and the adjust thread ends while the command queue still runs; then
+        /// The adjust thread ends and the stack is closed while the command queue still runs; then
         /// IfExit stops the queue. From then on no native command runs, so any later command times
         /// out. If the join throws, the line event thread is left running.
         /// </summary>
         public void Close()
         {
-            SIP_Close();
             stopSipVoiceVolumeAdjust();
             if (m_sipVoiceVolumeAdjustThread != null) m_sipVoiceVolumeAdjustThread.Join(ThreadExitTimeout);
+            SIP_Close();
             IfExit = true;
             try
             {
